@@ -668,8 +668,8 @@ namespace NativeIO
 		/// </summary>
 		readonly SafeFileHandle _handle;
         /// <summary>
-        /// Changed only by the Position setter. Read, Write and the ioctl calls do not update it,
-        /// even though they may move the system file pointer.
+        /// The system file pointer as last read or set through Position. Read, Write and the
+        /// ioctl calls move the pointer itself, so the getter asks the system again.
         /// </summary>
         long _position;
 
@@ -1303,7 +1303,16 @@ namespace NativeIO
 
 		public long Position
         {
-            get { return _position; }
+            get
+            {
+                // Zero distance from Current reports the system pointer, which synchronous reads
+                // and writes have moved.
+                if (!NativeMethods.SetFilePointerEx(Handle, 0, out _position, FileOffset.Current))
+                {
+                    Marshal.ThrowExceptionForHR(Marshal.GetHRForLastWin32Error());
+                }
+                return _position;
+            }
             set
             {
                 // Seeks from the start and stores the position the system reports. Positions past
@@ -1319,8 +1328,8 @@ namespace NativeIO
         {
             get
             {
-                // Measures by seeking to the end. The finally block then seeks back to the cached
-                // Position, even if the end seek failed.
+                // Measures by seeking to the end. The finally block then seeks back to the position
+                // the pointer had before, even if the end seek failed.
                 long old = Position;
                 try
                 {

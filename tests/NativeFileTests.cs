@@ -151,11 +151,13 @@ namespace NativeIO.Tests
 				{
 					Marshal.WriteByte(buffer.Handle, 1);
 					file.Write(buffer, 1);
+					Assert.Equal(20, file.Length);
+					file.Write(buffer, 1);
 				}
-				Assert.Equal(1, File.ReadAllBytes(path)[10]);
+				Assert.Equal(new byte[] { 1, 1, 0 }, File.ReadAllBytes(path)[10..13]);
 
 				AssertFails(ERROR.NEGATIVE_SEEK, () => file.Position = -1);
-				Assert.Equal(10, file.Position);
+				Assert.Equal(12, file.Position);
 			}
 		}
 
