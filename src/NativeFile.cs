@@ -1,8 +1,5 @@
 using System;
-using System.Linq;
-using System.Runtime;
 using System.Runtime.InteropServices;
-using System.Runtime.Versioning;
 using Microsoft.Win32.SafeHandles;
 
 namespace NativeIO
