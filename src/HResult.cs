@@ -111,9 +111,9 @@ namespace NativeIO
 		/// <param name="errorCode">The error code to extract from.</param>
 		public static Facility GetFacility(int errorCode)
 		{
-			// The shift keeps the sign bit, and the 13-bit mask (8191 = 0x1FFF) drops severity and
-			// everything above the facility. For example, 0x8007007A yields 7, which is Win32.
-			return (Facility)((errorCode >> 16) & 8191);
+			// The shift keeps the sign bit, and the 13-bit mask drops severity and everything
+			// above the facility. For example, 0x8007007A yields 7, which is Win32.
+			return (Facility)((errorCode >> 16) & 0x1FFF);
 		}
 
 		/// <summary>
