@@ -189,7 +189,7 @@ namespace NativeIO
         }
 
 		/// <summary>
-		/// Gets the HRTESULT representing the thread's last-error code, as per
+		/// Gets the HRESULT representing the thread's last-error code, as per
 		/// https://msdn.microsoft.com/en-us/library/windows/desktop/ms679360.aspx
 		/// </summary>
 		public static HResult Last
